@@ -356,7 +356,8 @@ namespace CCTPSendSmtp
             catch (Exception exception)
             {
                 // Every exception is turned into a code, so no exception reaches the COM caller. A
-                // null To throws NullReferenceException, which is not mapped and returns 0 (E_OK).
+                // null To throws NullReferenceException, which is not mapped and returns
+                // E_ErrorSendMessageFailed.
                 errorCode = ProcessException(exception, out SmtpResponseCode);
             }
             finally
@@ -572,7 +573,7 @@ namespace CCTPSendSmtp
 
         /// <summary>
         /// Compares exact types, so a subclass of a listed exception falls through. Any unlisted
-        /// exception returns E_OK, which the caller cannot tell apart from success.
+        /// exception returns E_ErrorSendMessageFailed.
         /// </summary>
         private TErrorCode ProcessException(Exception exception, out int SmtpResponseCode)
         {
@@ -586,7 +587,7 @@ namespace CCTPSendSmtp
                 myLogger.Trace("InnerException: {0}", exception.InnerException.Message);
             }
 
-            TErrorCode errorCode = TErrorCode.E_OK;
+            TErrorCode errorCode = TErrorCode.E_ErrorSendMessageFailed;
             SmtpResponseCode = 0;
 
             if (type == typeof(ArgumentNullException))

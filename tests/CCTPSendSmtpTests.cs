@@ -159,6 +159,8 @@ namespace CCTPSendSmtp.Tests
             {
                 Assert.Equal(-1, smtp.IssueMessageEx("127.0.0.1", "not an address", "a@example.org", "Hello", "Hi", "", server.Configuration.Port, false, false, out int code));
                 Assert.Equal(0, code);
+                Assert.Equal(-4, smtp.IssueMessageEx("127.0.0.1", "me@example.org", null, "Hello", "Hi", "", server.Configuration.Port, false, false, out code));
+                Assert.Equal(0, code);
                 Assert.Equal(0, server.ReceivedEmailCount);
             }
 
