@@ -3,6 +3,7 @@ using System;
 namespace DalroTo.Common
 {
     /// <summary>
+    /// The maker's own logging class, written here with only the members this library calls.
     /// Writes one line per call, with its level, the logger's name and the text, through
     /// System.Diagnostics.Trace. Under Mono, MONO_TRACE_LISTENER=Console.Error shows the lines.
     /// </summary>
