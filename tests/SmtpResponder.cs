@@ -26,7 +26,7 @@ namespace CCTPSendSmtp.Tests
         readonly X509Certificate2 certificate;
         readonly string mailReply;
         readonly Task serving;
-        public readonly List<string> Lines = new List<string>();
+        readonly List<string> lines = new List<string>();
 
         public SmtpResponder(int port = 0, X509Certificate2 certificate = null, string mailReply = "250 OK")
         {
@@ -46,7 +46,7 @@ namespace CCTPSendSmtp.Tests
             get
             {
                 serving.Wait(TimeSpan.FromSeconds(10));
-                lock (Lines) return Lines.ToArray();
+                lock (lines) return lines.ToArray();
             }
         }
 
@@ -65,9 +65,9 @@ namespace CCTPSendSmtp.Tests
         {
             get
             {
-                string[] lines = Received;
-                int start = Array.IndexOf(lines, "DATA") + 1;
-                var data = lines.Skip(start).Take(Array.IndexOf(lines, ".", start) - start);
+                string[] received = Received;
+                int start = Array.IndexOf(received, "DATA") + 1;
+                var data = received.Skip(start).Take(Array.IndexOf(received, ".", start) - start);
                 return MailMessageMimeParser.ParseMessage(string.Join("\r\n", data.Select(l => l.StartsWith("..") ? l.Substring(1) : l)));
             }
         }
@@ -86,7 +86,7 @@ namespace CCTPSendSmtp.Tests
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        lock (Lines) Lines.Add(line);
+                        lock (lines) lines.Add(line);
                         if (inData)
                         {
                             if (line == ".") { inData = false; writer.WriteLine("250 OK"); }
