@@ -122,6 +122,7 @@ namespace CCTPSendSmtp
                 catch
                 {
                 }
+                Rkey.Close();
             }
             return result;
         }
@@ -145,6 +146,7 @@ namespace CCTPSendSmtp
                 catch
                 {
                 }
+                Rkey.Close();
             }
             return result;
         }
@@ -167,6 +169,7 @@ namespace CCTPSendSmtp
                 catch
                 {
                 }
+                Rkey.Close();
             }
             return result;
         }
