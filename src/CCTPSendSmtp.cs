@@ -374,6 +374,8 @@ namespace CCTPSendSmtp
                 {
                     mailMsg.Dispose();
                 }
+
+                smtpClient.Dispose();
             }
             return (int)errorCode;
         }
@@ -524,6 +526,8 @@ namespace CCTPSendSmtp
                 {
                     mailMsg.Dispose();
                 }
+
+                smtpClient.Dispose();
             }
 
             return (int)errorCode;
