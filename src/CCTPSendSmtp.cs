@@ -599,27 +599,22 @@ namespace CCTPSendSmtp
 
             if (type == typeof(ArgumentNullException))
             {
-                ArgumentNullException e = (ArgumentNullException)exception;
                 errorCode = TErrorCode.E_ErrorArgument;
             }
             else if (type == typeof(ObjectDisposedException))
             {
-                ObjectDisposedException e = (ObjectDisposedException)exception;
                 errorCode = TErrorCode.E_ErrorSock;
             }
             else if (type == typeof(SmtpFailedRecipientsException))
             {
-                SmtpFailedRecipientsException e = (SmtpFailedRecipientsException)exception;
                 errorCode = TErrorCode.E_ErrorSendMessageFailed;
             }
             else if (type == typeof(SmtpFailedRecipientException))
             {
-                SmtpFailedRecipientException e = (SmtpFailedRecipientException)exception;
                 errorCode = TErrorCode.E_ErrorSendMessageFailed;
             }
             else if (type == typeof(InvalidOperationException))
             {
-                InvalidOperationException e = (InvalidOperationException)exception;
                 errorCode = TErrorCode.E_ErrorSendMessageFailed;
             }
             else if (type == typeof(SmtpException))
@@ -645,12 +640,10 @@ namespace CCTPSendSmtp
             }
             else if (type == typeof(ArgumentException))
             {
-                ArgumentException e = (ArgumentException)exception;
                 errorCode = TErrorCode.E_ErrorArgument;
             }
             else if (type == typeof(FormatException))
             {
-                FormatException e = (FormatException)exception;
                 errorCode = TErrorCode.E_ErrorArgument;
             }
             myLogger.Trace("ErrorCode {0}", errorCode.ToString());
